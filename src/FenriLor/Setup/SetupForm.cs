@@ -237,7 +237,7 @@ public class SetupForm : Form
 
         Log("Servis olusturuluyor...");
         // sc.exe expects each option name to end with "=" and its value as a separate argument, so
-        // "binPath=" and the path are passed as two list entries.
+        // "binPath=" and the path are passed as two arguments.
         var create = RunSc("create", ServiceName, "binPath=", AgentExePath, "start=", "auto", "DisplayName=", "FenriLor (LogoRapor)");
         LogOutput(create.output);
         if (create.exitCode != 0)
@@ -297,8 +297,9 @@ public class SetupForm : Form
             UseShellExecute = false,
             CreateNoWindow = true
         };
-        foreach (var arg in args)
-            psi.ArgumentList.Add(arg);
+        // Each argument is quoted so that the display name, the description and a binPath with
+        // spaces each reach sc.exe as one argument.
+        psi.Arguments = string.Join(" ", args.Select(arg => $"\"{arg}\""));
 
         using var proc = Process.Start(psi)!;
         // Both streams are read fully before WaitForExit so that a full output pipe cannot block
