@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 using System.Windows.Forms;
-using FenriLor.Setup;
 using Xunit;
 
 // Every test writes appsettings.json and FenriLor.exe in the one output folder that SetupForm reads.
@@ -11,7 +10,8 @@ namespace FenriLor.Setup.Tests;
 
 public class SetupFormTests
 {
-    private static readonly string StubsDir = Path.Combine(RepoRoot(), "stubs");
+    private static readonly string RepoDir = RepoRoot();
+    private static readonly string StubsDir = Path.Combine(RepoDir, "stubs");
     private static readonly string SettingsPath = Path.Combine(AppContext.BaseDirectory, "appsettings.json");
     private static readonly string AgentPath = Path.Combine(AppContext.BaseDirectory, "FenriLor.exe");
     private static readonly string PathWithoutStubs = Environment.GetEnvironmentVariable("PATH") ?? "";
@@ -20,7 +20,7 @@ public class SetupFormTests
     {
         Environment.SetEnvironmentVariable("PATH", StubsDir + Path.PathSeparator + PathWithoutStubs);
         Environment.SetEnvironmentVariable("SC_STATE_DIR", Path.Combine(Path.GetTempPath(), "setup-tests-sc"));
-        File.Copy(Path.Combine(RepoRoot(), "src", "appsettings.json"), SettingsPath, true);
+        File.Copy(Path.Combine(RepoDir, "src", "appsettings.json"), SettingsPath, true);
         File.Copy(Path.Combine(StubsDir, "FenriLor.exe"), AgentPath, true);
     }
 
