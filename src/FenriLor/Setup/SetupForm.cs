@@ -98,6 +98,9 @@ public class SetupForm : Form
         _closeButton.Size = new Size(100, 30);
         _closeButton.Location = new Point(340, 428);
         _closeButton.Click += (_, _) => Close();
+        // Closing mid-install would end the process between deleting the old service and creating
+        // the new one, so the form stays open while SetBusy has Kapat disabled.
+        FormClosing += (_, e) => e.Cancel |= !_closeButton.Enabled;
 
         Controls.AddRange(new Control[]
         {
@@ -332,6 +335,8 @@ public class SetupForm : Form
         _apiKeyBox.Enabled = !busy;
         _hostBox.Enabled = !busy;
         _portBox.Enabled = !busy;
+        // A disabled Kapat also leaves Esc, its CancelButton shortcut, doing nothing.
+        _closeButton.Enabled = !busy;
         _progressBar.Visible = busy;
         // A marquee bar keeps animating even while hidden, so its speed is set to 0 when idle.
         _progressBar.MarqueeAnimationSpeed = busy ? 30 : 0;
